@@ -1055,6 +1055,9 @@ namespace TelroRex
             if (n == 0) Console.WriteLine("  (ninguna)");
         }
 
+        // Botón Reconectar: la reconexión completa de ReconexionRed.
+        public void Reconectar() => _red?.ReconectarAhora();
+
         public void Iterate()
         {
             if (_core == null) return;

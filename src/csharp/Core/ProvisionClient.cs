@@ -1,8 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
-using LanraLor.Core.Modos;
-using LanraLor.Core.Push;
 using System.Text.RegularExpressions;
 
 namespace TelroRex.Prov;

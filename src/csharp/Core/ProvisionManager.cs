@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
-using LanraLor.Core.Modos;
-using LanraLor.Core.Push;
 
 namespace TelroRex.Prov;
 
