@@ -6,7 +6,7 @@ namespace TelroRex.Prov;
 
 public sealed class PushPoller
 {
-    private const string BASE_URL = "https://provision.voip-provider.example";
+    private static readonly string BASE_URL = Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL") ?? "https://provision.voip-provider.example";
     private readonly ProvisionManager _prov;
     private readonly TimeSpan _intervalo;
     private static readonly HttpClient _http = new HttpClient(new SocketsHttpHandler { ConnectTimeout = TimeSpan.FromSeconds(10) })

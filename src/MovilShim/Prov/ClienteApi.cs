@@ -50,7 +50,7 @@ public sealed class SaldoCliente
 /// </summary>
 public static class ClienteApi
 {
-    private const string BASE_URL = "https://provision.example";
+    private static readonly string BASE_URL = Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL") ?? "https://provision.example";
     private static readonly HttpClient _http;
 
     static ClienteApi()

@@ -25,7 +25,7 @@ public static class Actualizador
     /// <summary>
     /// Feed según SO: cada plataforma hace su propia revisión.
     /// </summary>
-    private static string FEED => OsPlatform.IsWindows()
+    private static string FEED => Environment.GetEnvironmentVariable("VALRELIO_UPDATES_URL") is { } feed ? feed : OsPlatform.IsWindows()
         ? "https://telefonia.example/updates/win/"
         : "https://telefonia.example/updates/linux/";
 

@@ -11,7 +11,7 @@ namespace TelroRex.Prov;
 /// </summary>
 public static class ModoCallCenter
 {
-    private const string BASE_URL = "https://provision.valrelio.net";
+    private static readonly string BASE_URL = Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL") ?? "https://provision.valrelio.net";
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     /// <summary>Archivo donde guardamos el último estado conocido, para arrancar

@@ -18,7 +18,7 @@ public sealed class NumeroInfo
 /// SU url pública. Null si no hay respuesta/error.</summary>
 public static class NumeroInfoClient
 {
-    private const string BASE_URL = "https://provision.valrelio.net";
+    private static readonly string BASE_URL = Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL") ?? "https://provision.valrelio.net";
     private static readonly HttpClient _http;
     // Cliente con ConnectTimeout corto además del timeout global.
     static NumeroInfoClient()

@@ -28,7 +28,7 @@ public sealed class ConfigCuenta
 /// </summary>
 public static class ProvisionClient
 {
-    private const string BASE_URL = "https://provision.valrelio.net";
+    private static readonly string BASE_URL = Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL") ?? "https://provision.valrelio.net";
     private const string BUNDLE_ID = "net.valrelio.softphone";
     public const string PLATFORM = "windows";
     private static readonly HttpClient _http;

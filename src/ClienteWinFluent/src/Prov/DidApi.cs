@@ -18,7 +18,7 @@ namespace TelroRex.Prov
     // =========================================================================
     public static class DidApi
     {
-        private const string BASE_URL = "https://provision.example";
+        private static readonly string BASE_URL = Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL") ?? "https://provision.example";
         private const string PAIS = "MX";
         private static readonly HttpClient _http;
 

@@ -41,7 +41,7 @@ namespace TelroRex.Prov
     /// <summary>Cliente HTTP del directorio de identidades.</summary>
     public static class DirectorioClient
     {
-        private const string BASE_URL = "https://provision.example";
+        private static readonly string BASE_URL = Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL") ?? "https://provision.example";
         private static readonly HttpClient _http;
         private static readonly Dictionary<string, Identificado?> _cache;
 

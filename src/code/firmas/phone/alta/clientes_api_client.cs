@@ -42,7 +42,7 @@ namespace TelroRex.Alta
     /// Cliente HTTP de la API de alta.
     public static class ClientesApiClient
     {
-        private const string BASE_URL = "https://provision.valrelio.example";
+        private static readonly string BASE_URL = Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL") ?? "https://provision.valrelio.example";
 
         // HttpClient estático: uno por aplicación, nunca uno por petición.
         private static readonly HttpClient _http = CrearHttp();
