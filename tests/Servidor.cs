@@ -20,6 +20,11 @@ static class Servidor
     /// <summary>Respuesta propia del frente; null = reenviar al stand-in.</summary>
     public static Action<HttpListenerResponse>? Respuesta;
 
+    static readonly HttpListener _frente = new();
+
+    /// <summary>Con <paramref name="cortar"/> el frente deja de escuchar: los clientes se quedan sin red.</summary>
+    public static void SinRed(bool cortar) { if (cortar) _frente.Stop(); else _frente.Start(); }
+
     public static string Url { get { Iniciar(); return Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL")!; } }
 
     public static void Iniciar()
@@ -39,11 +44,17 @@ static class Servidor
             AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { proceso.Kill(); } catch { } };
             Esperar(() => { try { _http.GetAsync(_url + "/clientes/zonas").Result.EnsureSuccessStatusCode(); return true; } catch { return false; } }, 30);
 
-            var frente = new HttpListener();
             string url = "http://127.0.0.1:" + PuertoLibre();
-            frente.Prefixes.Add(url + "/");
-            frente.Start();
-            _ = Task.Run(async () => { while (true) { var ctx = await frente.GetContextAsync(); _ = Task.Run(() => Atender(ctx)); } });
+            _frente.Prefixes.Add(url + "/");
+            _frente.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    try { var ctx = await _frente.GetContextAsync(); _ = Task.Run(() => Atender(ctx)); }
+                    catch { await Task.Delay(20); }   // frente parado: SinRed
+                }
+            });
             Environment.SetEnvironmentVariable("VALRELIO_PROVISION_URL", url);
         }
     }

@@ -254,7 +254,7 @@ namespace TelroRex
                 // desarma el colgado automático.
                 if (_llamadaInvisible)
                 {
-                    if (state == CallState.End || state == CallState.Released || state == CallState.Error)
+                    if (state == CallState.Released)
                     {
                         _llamadaInvisible = false;
                         _colgarInvisibleEn = null;

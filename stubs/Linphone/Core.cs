@@ -78,8 +78,9 @@ public sealed class Core
 
     public IEnumerable<Call> Calls => _llamadas.ToArray();
     public int CallsNb => _llamadas.Count;
-    /// <summary>La llamada con el audio: la primera que no está en espera por este lado.</summary>
-    public Call? CurrentCall => _llamadas.FirstOrDefault(c => c.State is not (CallState.Paused or CallState.Pausing));
+    /// <summary>La que pide atención: la entrante que suena o, si no hay, la primera que no está en espera por este lado.</summary>
+    public Call? CurrentCall => _llamadas.FirstOrDefault(c => c.State == CallState.IncomingReceived)
+        ?? _llamadas.FirstOrDefault(c => c.State is not (CallState.Paused or CallState.Pausing));
     public bool IsInConference { get; private set; }
 
     /// <summary>Al volver la red (false → true) las cuentas se registran de nuevo.</summary>
