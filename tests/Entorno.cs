@@ -12,12 +12,14 @@ static class Entorno
 {
     public static readonly string Raiz = Path.Combine(Path.GetTempPath(), "lanralor-tests-" + Environment.ProcessId);
 
-    // HOME y XDG del proceso apuntan a una carpeta temporal: RutasApp y ModoCallCenter no tocan las del usuario.
+    // HOME y XDG del proceso apuntan a una carpeta temporal: RutasApp y ModoCallCenter no tocan las del
+    // usuario; los clientes de la API, al frente del stand-in (Servidor).
     [ModuleInitializer]
     internal static void Iniciar()
     {
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Raiz, "home"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Raiz, "home", ".config"));
+        Environment.SetEnvironmentVariable("VALRELIO_PROVISION_URL", "http://127.0.0.1:" + Servidor.PuertoLibre());
     }
 
     /// <summary>Almacén en una carpeta nueva, cifrado con la clase real.</summary>

@@ -8,7 +8,8 @@ namespace LanraLor.Tests;
 /// <summary>
 /// El stand-in del servidor de aprovisionamiento, arrancado una vez por proceso de tests con los
 /// datos de prueba, detrás de un frente propio que reenvía cada petición salvo cuando un test le
-/// da la respuesta (para probar cómo la toman los clientes). VALRELIO_PROVISION_URL apunta al frente.
+/// da la respuesta (para probar cómo la toman los clientes). VALRELIO_PROVISION_URL (puesta al cargar
+/// los tests, antes de usar ningún cliente) apunta al frente.
 /// </summary>
 static class Servidor
 {
@@ -20,10 +21,17 @@ static class Servidor
     /// <summary>Respuesta propia del frente; null = reenviar al stand-in.</summary>
     public static Action<HttpListenerResponse>? Respuesta;
 
-    static readonly HttpListener _frente = new();
+    static HttpListener _frente = new();
 
     /// <summary>Con <paramref name="cortar"/> el frente deja de escuchar: los clientes se quedan sin red.</summary>
-    public static void SinRed(bool cortar) { if (cortar) _frente.Stop(); else _frente.Start(); }
+    public static void SinRed(bool cortar)
+    {
+        if (cortar) { _frente.Close(); return; }
+        if (_frente.IsListening) return;
+        _frente = new HttpListener();
+        _frente.Prefixes.Add(Url + "/");
+        _frente.Start();
+    }
 
     public static string Url { get { Iniciar(); return Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL")!; } }
 
@@ -44,8 +52,7 @@ static class Servidor
             AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { proceso.Kill(); } catch { } };
             Esperar(() => { try { _http.GetAsync(_url + "/clientes/zonas").Result.EnsureSuccessStatusCode(); return true; } catch { return false; } }, 30);
 
-            string url = "http://127.0.0.1:" + PuertoLibre();
-            _frente.Prefixes.Add(url + "/");
+            _frente.Prefixes.Add(Environment.GetEnvironmentVariable("VALRELIO_PROVISION_URL") + "/");
             _frente.Start();
             _ = Task.Run(async () =>
             {
@@ -55,7 +62,6 @@ static class Servidor
                     catch { await Task.Delay(20); }   // frente parado: SinRed
                 }
             });
-            Environment.SetEnvironmentVariable("VALRELIO_PROVISION_URL", url);
         }
     }
 
@@ -115,7 +121,7 @@ static class Servidor
         }
     }
 
-    static int PuertoLibre()
+    public static int PuertoLibre()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
