@@ -20,6 +20,7 @@ static class Entorno
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Raiz, "home"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Raiz, "home", ".config"));
         Environment.SetEnvironmentVariable("VALRELIO_PROVISION_URL", "http://127.0.0.1:" + Servidor.PuertoLibre());
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Raiz, true); } catch { } };
     }
 
     /// <summary>Almacén en una carpeta nueva, cifrado con la clase real.</summary>
