@@ -4,9 +4,8 @@ namespace Linphone;
 
 public enum CallState
 {
-    Idle, IncomingReceived, OutgoingInit, OutgoingProgress, OutgoingRinging, OutgoingEarlyMedia,
-    Connected, StreamsRunning, Pausing, Paused, Resuming, Referred, Error, End, PausedByRemote,
-    UpdatedByRemote, IncomingEarlyMedia, Updating, Released,
+    Idle, IncomingReceived, IncomingEarlyMedia, OutgoingInit, OutgoingProgress, OutgoingRinging,
+    Connected, StreamsRunning, Pausing, Paused, Resuming, PausedByRemote, Error, End, Released,
 }
 
 public sealed class CallParams
@@ -60,7 +59,7 @@ public sealed class ChatRoom
         LocalAddress = local;
     }
 
-    public Address PeerAddress { get; }
+    internal Address PeerAddress { get; }
     public Address? LocalAddress { get; }
 
     public ChatMessage CreateMessageFromUtf8(string texto) => new(this, texto) { FromAddress = LocalAddress };
@@ -98,5 +97,4 @@ public sealed class MessageWaitingIndication
 public sealed class MessageWaitingIndicationSummary
 {
     public int NbNew { get; set; }
-    public int NbOld { get; set; }
 }

@@ -54,10 +54,10 @@ public sealed class Core
         new("opus", 48000), new("G722", 8000), new("G729", 8000), new("PCMU", 8000), new("PCMA", 8000),
     };
     private bool _red = true;
+    private string _agente = "";
 
     public CoreListener Listener { get; } = new();
     public Config Config { get; } = new();
-    public string UserAgent { get; private set; } = "";
     public bool Ipv6Enabled { get; set; }
     public MediaEncryption MediaEncryption { get; set; }
     public bool MediaEncryptionMandatory { get; set; }
@@ -90,7 +90,7 @@ public sealed class Core
         set { if (value && !_red) RefreshRegisters(); _red = value; }
     }
 
-    public void SetUserAgent(string nombre, string version) => UserAgent = nombre + "/" + version;
+    public void SetUserAgent(string nombre, string version) => _agente = nombre + "/" + version;
     public NatPolicy CreateNatPolicy() => new();
     public void Start() { }
     public void Stop() => TerminateAllCalls();

@@ -4,11 +4,11 @@ using System.Text.RegularExpressions;
 
 namespace Linphone;
 
-public enum LogLevel { Debug, Trace, Message, Warning, Error, Fatal }
-public enum MediaEncryption { None, SRTP, ZRTP, DTLS }
-public enum AVPFMode { Default, Disabled, Enabled }
-public enum TransportType { Udp, Tcp, Tls, Dtls }
-public enum Reason { None, Declined, Busy }
+public enum LogLevel { Message, Warning }
+public enum MediaEncryption { None, SRTP }
+public enum AVPFMode { Default, Disabled }
+public enum TransportType { Udp, Tls }
+public enum Reason { Declined }
 public enum RegistrationState { None, Progress, Ok, Cleared, Failed }
 
 public sealed class Factory
