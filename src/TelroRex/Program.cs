@@ -52,6 +52,7 @@ namespace TelroRex
         {
             VelopackApp.Build().Run();
             AlmacenSeguro.Configurar(new AlmacenSeguroAes());
+            RutasApp.Preparar();   // crea las carpetas del usuario antes de que nada guarde en ellas
 
             Console.WriteLine(">>> VALRELIO Phone " + VersionApp.Completa + " · instalada: " + Actualizador.VersionActual);
             if (Novedades.HayQueMostrar()) Console.WriteLine(Novedades.Titulo + "\n" + Novedades.TEXTO);
