@@ -14,8 +14,8 @@ public sealed class CoreListener
 
 public sealed class Config
 {
-    private readonly Dictionary<string, int> _enteros = new();
-    public void SetInt(string section, string key, int value) => _enteros[section + "/" + key] = value;
+    /// <summary>Ajustes de audio, SIP y red: sin audio ni red no hay nada que los lea.</summary>
+    public void SetInt(string section, string key, int value) { }
 }
 
 public sealed class NatPolicy
@@ -54,7 +54,6 @@ public sealed class Core
         new("opus", 48000), new("G722", 8000), new("G729", 8000), new("PCMU", 8000), new("PCMA", 8000),
     };
     private bool _red = true;
-    private string _agente = "";
 
     public CoreListener Listener { get; } = new();
     public Config Config { get; } = new();
@@ -90,7 +89,7 @@ public sealed class Core
         set { if (value && !_red) RefreshRegisters(); _red = value; }
     }
 
-    public void SetUserAgent(string nombre, string version) => _agente = nombre + "/" + version;
+    public void SetUserAgent(string nombre, string version) { }   // sin red: no viaja en ningún mensaje
     public NatPolicy CreateNatPolicy() => new();
     public void Start() { }
     public void Stop() => TerminateAllCalls();
