@@ -28,4 +28,42 @@ public class ProgramaTests
         Assert.Equal((false, "hola mundo"), (recibido.Propio, recibido.Texto));
         Assert.False(programa.Ejecutar("salir"));
     }
+
+    [Fact]
+    public void LasOrdenesDelServidorUsanLaLineaActivaYSeparanEstadoCiudadYDesde()
+    {
+        Servidor.Iniciar();
+        Entorno.NuevoAlmacen();
+        var tel = Entorno.Telefono("100", "101");
+        var prov = new ProvisionManager(tel);
+        var programa = new TelroRex.Program(tel, prov);
+        var salida = new StringWriter();
+        var consola = Console.Out;
+        Console.SetOut(salida);
+        try
+        {
+            void Espera(string texto) => Servidor.Esperar(() => salida.ToString().Contains(texto));
+            programa.Ejecutar("numeros");
+            Espera("numeros: no hay cuenta en la linea activa");
+
+            prov.Store.AgregarCuenta(Entorno.Cuenta("100", "s100"));
+            prov.Store.GuardarTema("oscuro");
+            programa.Ejecutar("linea 100");
+            programa.Ejecutar("numeros Nuevo Leon");
+            Espera("  Monterrey  (1)");
+            programa.Ejecutar("numeros CDMX / Ciudad de Mexico 525550002001");
+            Espera("  525550002002  120.00 MXN/mes");
+            Assert.DoesNotContain("  525550002001 ", salida.ToString());
+
+            programa.Ejecutar("alta otp");
+            programa.Ejecutar("alta registrar {\"name\":");
+            Espera(">>> alta registrar: no es JSON");
+            Assert.Contains("uso: alta otp <socid> [codigo]", salida.ToString());
+
+            programa.Ejecutar("marcar 525550001000");
+            Entorno.Iterar(tel);
+            Espera("525550001000: Demo VALRELIO · logo https://valrelio.mx/l/claro.png");
+        }
+        finally { Console.SetOut(consola); }
+    }
 }

@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
 using Linphone;
+using TelroRex.Alta;
 using TelroRex.Crypto;
 using TelroRex.Prov;
 using Velopack;
@@ -21,8 +23,22 @@ namespace TelroRex
             ["espera"] = "", ["reanudar"] = "", ["silencio"] = "<on|off>", ["dtmf"] = "<teclas>",
             ["transferir"] = "<destino>", ["consultar"] = "<destino>", ["completar"] = "",
             ["conferencia"] = "", ["invisible"] = "<codigo>", ["sms"] = "<destino> <texto>",
-            ["mensajes"] = "", ["historial"] = "<par>", ["reconectar"] = "", ["salir"] = "",
+            ["mensajes"] = "[archivadas]", ["historial"] = "<par>", ["archivar"] = "<par>", ["desarchivar"] = "<par>",
+            ["borrar"] = "<par>", ["numeros"] = "[estado [/ ciudad [desde]]]", ["comprar"] = "<numero>", ["cuenta"] = "",
+            ["alta"] = "<paso> [args]", ["ajustes"] = "", ["ajuste"] = "<dnd|tema|alias|inicio|bandeja|cliente> <valor>",
+            ["reconectar"] = "", ["salir"] = "",
         };
+
+        // Pasos de la alta de cliente → sus argumentos.
+        static readonly Dictionary<string, string> PASOS_ALTA = new Dictionary<string, string>
+        {
+            ["verificar"] = "<telefono|email>", ["identidad"] = "<email>", ["otp"] = "<socid> [codigo]",
+            ["otp-email"] = "<email> [nombre]", ["otp-email-validar"] = "<email> <codigo>",
+            ["prealta"] = "<telefono> <pais_iso>", ["prealta-verifica"] = "<id> <codigo>", ["zonas"] = "",
+            ["paises"] = "", ["cp"] = "<cp>", ["constancia"] = "<archivo>", ["registrar"] = "<json>",
+            ["consentimiento"] = "<json>", ["saldo"] = "<socid> <monto_usd>", ["saldo-consulta"] = "<socid> <email>",
+        };
+        const StringSplitOptions PARTES = StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries;
 
         readonly LinphoneManagerPort _tel;
         readonly ProvisionManager _prov;
@@ -36,6 +52,17 @@ namespace TelroRex
             tel.OnLlamadaCambio = (estado, nombre, numero, srtp) =>
             {
                 Console.WriteLine(">>> " + estado + ": " + nombre + " " + ModoCallCenter.Aplicar(numero) + (srtp ? " (SRTP)" : ""));
+                if (estado == CallState.IncomingReceived || estado == CallState.OutgoingInit)
+                    ConCuenta("info", async c =>
+                    {
+                        NumeroInfo? info = await NumeroInfoClient.Consultar(c, numero);
+                        if (info != null && info.HayEtiqueta)
+                            Console.WriteLine(">>> " + ModoCallCenter.Aplicar(numero) + ": " + info.Etiqueta + " · bandera " +
+                                ((await NumeroInfoClient.BanderaPng(info.BanderaUrl))?.Length ?? 0) + " bytes");
+                        Identificado? quien = await DirectorioClient.Resolver(c, numero);
+                        if (quien != null && quien.HayNombre)
+                            Console.WriteLine(">>> " + ModoCallCenter.Aplicar(numero) + ": " + quien.Nombre + " · logo " + quien.LogoParaTema(_prov.Store.LeerTema() == "oscuro"));
+                    });
                 if (estado == CallState.Released) _ = Actualizador.Ciclo();
             };
             tel.OnMensajeRecibido = (extension, desde, texto) =>
@@ -111,19 +138,10 @@ namespace TelroRex
         /// <summary>Ejecuta una orden escrita. False con <c>salir</c>.</summary>
         public bool Ejecutar(string linea)
         {
-            string[] p = linea.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            string[] p = linea.Split(' ', 3, PARTES);
             if (p.Length == 0) return true;
             string orden = p[0].ToLowerInvariant();
-            if (!ORDENES.TryGetValue(orden, out string? uso))
-            {
-                Console.WriteLine("uso: " + string.Join(" · ", ORDENES.Keys));
-                return true;
-            }
-            if (p.Length - 1 < uso.Split(' ').Count(a => a.StartsWith('<')))
-            {
-                Console.WriteLine("uso: " + orden + " " + uso);
-                return true;
-            }
+            if (!Valida(ORDENES, "", orden, p.Length - 1)) return true;
             string a1 = p.Length > 1 ? p[1] : "", resto = p.Length > 2 ? p[2] : "";
             switch (orden)
             {
@@ -162,7 +180,7 @@ namespace TelroRex
                         _mensajes.Agregar(_tel.ExtensionActiva, a1, resto, true);
                     break;
                 case "mensajes":
-                    foreach (Mensaje m in _mensajes.Conversaciones())
+                    foreach (Mensaje m in _mensajes.Conversaciones(a1 == "archivadas"))
                         Console.WriteLine("  [" + m.Linea + "] " + ModoCallCenter.Aplicar(m.Par) + ": " + m.Texto +
                             "  (sin leer: " + _mensajes.NoLeidos(m.Linea, m.Par) + ")");
                     break;
@@ -171,10 +189,139 @@ namespace TelroRex
                         Console.WriteLine("  " + m.Hora.ToString("g") + (m.Propio ? " yo: " : " " + ModoCallCenter.Aplicar(m.Par) + ": ") + m.Texto);
                     _mensajes.MarcarLeidos(_tel.ExtensionActiva, a1);
                     break;
+                case "archivar": _mensajes.Archivar(_tel.ExtensionActiva, a1, true); break;
+                case "desarchivar": _mensajes.Archivar(_tel.ExtensionActiva, a1, false); break;
+                case "borrar": _mensajes.BorrarConversacion(_tel.ExtensionActiva, a1); break;
+                case "numeros":
+                    string[] lugar = (a1 + " " + resto).Split('/', 2, PARTES);   // estado / ciudad [desde]
+                    ConCuenta("numeros", async c =>
+                    {
+                        if (lugar.Length == 0)
+                            foreach (EstadoDid e in await DidApi.Estados(c)) Console.WriteLine("  " + e.Etiqueta);
+                        else if (lugar.Length == 1)
+                            foreach (CiudadDid ci in await DidApi.Ciudades(c, lugar[0])) Console.WriteLine("  " + ci.Etiqueta);
+                        else
+                        {
+                            string ultima = lugar[1].Split(' ')[^1];
+                            string? desde = ultima.Length < lugar[1].Length && ultima.All(char.IsDigit) ? ultima : null;
+                            string ciudad = desde == null ? lugar[1] : lugar[1][..^desde.Length].Trim();
+                            foreach (NumeroDisponible n in await DidApi.Disponibles(c, lugar[0], ciudad, 25, desde))
+                                Console.WriteLine("  " + n.Numero + "  " + n.PrecioTexto);
+                        }
+                    });
+                    break;
+                case "comprar":
+                    ConCuenta("comprar", async c =>
+                    {
+                        ResultadoCompra r = await DidApi.Comprar(c, a1);
+                        Console.WriteLine(">>> comprar " + r.Numero + ": " + r.Codigo + " " + r.Mensaje);
+                        if (r.Ok)
+                            Console.WriteLine("  precio=" + r.Precio + " saldo=" + r.SaldoDespues + " proximo cobro=" + r.ProximoCobro + " destino=" + r.Destino);
+                        if (r.FaltaIdentificacion)
+                            foreach (CampoFaltante f in r.Faltantes) Console.WriteLine("  falta: " + f.Etiqueta);
+                    });
+                    break;
+                case "cuenta":
+                    ConCuenta("cuenta", async c =>
+                    {
+                        Identidad? idt = await ClienteApi.MiIdentidad(c);
+                        SaldoCliente? s = await ClienteApi.MiSaldo(c);
+                        if (idt == null) Console.WriteLine(">>> identidad: el servidor no respondio");
+                        else
+                        {
+                            Console.WriteLine(">>> extension " + idt.Extension + " \"" + idt.Nombre + "\"");
+                            foreach (NumeroDid d in idt.Dids) Console.WriteLine("  DID " + d.Numero + " " + d.Detalle);
+                        }
+                        if (s == null) { Console.WriteLine(">>> saldo: el servidor no respondio"); return; }
+                        Console.WriteLine(">>> saldo " + s.Disponible.ToString("N2") + " " + s.Moneda + " · facturas " + s.NumFacturas + " · vencidas " + s.NumVencidas);
+                        foreach (FacturaVencida f in s.Vencidas)
+                            Console.WriteLine("  " + f.Ref + " " + f.Monto.ToString("N2") + " " + f.Moneda + " vencio " + f.Vencio + " -> " + f.PaymentUrl);
+                        foreach (var (moneda, monto) in s.AdeudoPorMoneda) Console.WriteLine("  adeudo " + moneda + ": " + monto.ToString("N2"));
+                    });
+                    break;
+                case "alta":
+                    string[] q = resto.Split(' ', 2, PARTES);
+                    if (!Valida(PASOS_ALTA, "alta ", a1, q.Length)) break;
+                    string q1 = q.Length > 0 ? q[0] : "", q2 = q.Length > 1 ? q[1] : "";
+                    EnFondo("alta " + a1, async () =>
+                    {
+                        ApiResult r = await (a1 switch
+                        {
+                            "verificar" => ClientesApiClient.Verificar(q1),
+                            "identidad" => ClientesApiClient.Identidad(q1),
+                            "otp" => q2.Length == 0 ? ClientesApiClient.OtpEnviar(int.Parse(q1)) : ClientesApiClient.OtpValidar(int.Parse(q1), q2),
+                            "otp-email" => ClientesApiClient.OtpEmailSolicitar(q1, q2),
+                            "otp-email-validar" => ClientesApiClient.OtpEmailValidar(q1, q2),
+                            "prealta" => ClientesApiClient.PrealtaIniciar(q1, q2, _prov.DeviceId()),
+                            "prealta-verifica" => ClientesApiClient.PrealtaVerificar(q1, q2),
+                            "zonas" => ClientesApiClient.Zonas(),
+                            "paises" => ClientesApiClient.Paises(),
+                            "cp" => ClientesApiClient.Cp(q1),
+                            "constancia" => ClientesApiClient.Constancia(File.ReadAllBytes(resto), Path.GetFileName(resto)),
+                            "registrar" => ClientesApiClient.Alta(Json(resto)),
+                            "consentimiento" => ClientesApiClient.Consentimiento(Json(resto)),
+                            "saldo" => ClientesApiClient.Saldo(int.Parse(q1), int.Parse(q2)),
+                            _ => ClientesApiClient.SaldoConsulta(int.Parse(q1), q2),
+                        });
+                        Console.WriteLine(">>> alta " + a1 + ": Ok=" + r.Ok + " Code=" + r.Code + " Error=" + r.Error +
+                            " Motivo=" + r.Motivo + " Data=" + r.Data.ToJsonString());
+                    });
+                    break;
+                case "ajustes":
+                    var (email, socid, cliente) = _prov.Store.LeerCliente();
+                    Console.WriteLine("  dnd=" + _prov.Store.LeerDnd() + " tema=" + _prov.Store.LeerTema() + " cliente=" + email + " " +
+                        socid + " " + cliente + " inicio=" + _prov.Store.LeerInicioWindows() + " bandeja=" + _prov.Store.LeerCerrarABandeja());
+                    foreach (CuentaSip c in _prov.Store.LeerCuentas())
+                        Console.WriteLine("  alias " + c.Extension + ": " + _prov.Store.LeerAlias(c.Extension));
+                    break;
+                case "ajuste":
+                    string[] alias = resto.Split(' ', 2, PARTES);
+                    switch (a1)
+                    {
+                        case "dnd": _prov.Store.GuardarDnd(resto == "on"); break;
+                        case "tema": _prov.Store.GuardarTema(resto); break;
+                        case "alias": _prov.Store.GuardarAlias(alias[0], alias.Length > 1 ? alias[1] : ""); break;
+                        case "inicio": _prov.Store.GuardarInicioWindows(resto == "on"); break;
+                        case "bandeja": _prov.Store.GuardarCerrarABandeja(resto == "on"); break;
+                        case "cliente" when resto == "olvidar": _prov.Store.OlvidarCliente(); break;
+                        default: Console.WriteLine("uso: ajuste " + ORDENES["ajuste"]); break;
+                    }
+                    break;
                 case "reconectar": _tel.Reconectar(); break;
                 case "salir": return false;
             }
             return true;
+        }
+
+        /// <summary>Busca la orden en su tabla; si no está o le faltan argumentos, escribe el uso.</summary>
+        static bool Valida(Dictionary<string, string> tabla, string antes, string orden, int dados)
+        {
+            if (!tabla.TryGetValue(orden, out string? uso))
+                Console.WriteLine("uso: " + antes + string.Join(" · ", tabla.Keys));
+            else if (dados < uso.Split(' ').Count(a => a.StartsWith('<')))
+                Console.WriteLine("uso: " + antes + orden + " " + uso);
+            else return true;
+            return false;
+        }
+
+        /// <summary>Corre una llamada al servidor fuera del bucle; su error se escribe al terminar.</summary>
+        static void EnFondo(string que, Func<Task> trabajo) =>
+            Task.Run(trabajo).ContinueWith(t => Console.WriteLine(">>> " + que + ": " + t.Exception!.GetBaseException().Message),
+                TaskContinuationOptions.OnlyOnFaulted);
+
+        /// <summary>Llamada al servidor con la cuenta guardada de la línea activa.</summary>
+        void ConCuenta(string que, Func<CuentaSip, Task> trabajo)
+        {
+            CuentaSip? cuenta = _prov.Store.LeerCuentas().FirstOrDefault(c => c.Extension == _tel.ExtensionActiva);
+            if (cuenta == null) Console.WriteLine(">>> " + que + ": no hay cuenta en la linea activa");
+            else EnFondo(que, () => trabajo(cuenta));
+        }
+
+        static JsonObject Json(string texto)
+        {
+            try { if (JsonNode.Parse(texto) is JsonObject o) return o; }
+            catch (System.Text.Json.JsonException) { }
+            throw new FormatException("no es JSON: " + texto);
         }
     }
 }

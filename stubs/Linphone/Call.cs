@@ -45,7 +45,8 @@ public sealed class Call
     public void Resume() => _core.Reanudar(this);
     public void TransferTo(Address destino) => _core.Transferir(this, destino);
     public void TransferToAnother(Call otra) => _core.TransferirA(this, otra);
-    public void SendDtmf(sbyte tecla) { }   // sin audio: no hay flujo en el que sonar
+    // Sin audio no hay flujo en el que sonar: solo queda el registro, como en el SDK.
+    public void SendDtmf(sbyte tecla) => LoggingService.Instance.Escribir("DTMF '" + (char)tecla + "' enviado a " + RemoteAddress.Username);
 }
 
 public sealed class ChatRoom

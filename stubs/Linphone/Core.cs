@@ -66,7 +66,12 @@ public sealed class Core
     public bool VideoCaptureEnabled { get; set; }
     public bool VideoDisplayEnabled { get; set; }
     public string RootCa { get; set; } = "";
-    public bool MicEnabled { get; set; } = true;
+    public bool MicEnabled
+    {
+        get => _mic;
+        set { if (_mic != value) LoggingService.Instance.Escribir("microfono " + (value ? "activado" : "silenciado")); _mic = value; }
+    }
+    private bool _mic = true;
     public string? CaptureDevice => null;   // sin audio
     public string? PlaybackDevice => null;
     public IEnumerable<PayloadType> AudioPayloadTypes => _codecs;

@@ -89,6 +89,12 @@ public sealed class LoggingService
     public static LoggingService Instance { get; } = new();
     public LogLevel LogLevel { get; set; } = LogLevel.Warning;
     public LoggingServiceListener Listener { get; } = new();
+
+    /// <summary>Escribe un mensaje del core al oyente, si el nivel lo deja pasar.</summary>
+    internal void Escribir(string mensaje)
+    {
+        if (LogLevel == LogLevel.Message) Listener.OnLogMessageWritten?.Invoke(this, "linphone", LogLevel.Message, mensaje);
+    }
 }
 
 public sealed class LoggingServiceListener
