@@ -146,10 +146,7 @@ namespace TelroRex
             switch (orden)
             {
                 case "enrolar":
-                    _prov.Enrolar(a1, resto).ContinueWith(t =>
-                    {
-                        if (t.IsFaulted) Console.WriteLine(">>> ENROL: " + t.Exception!.GetBaseException().Message);
-                    });
+                    EnFondo("ENROL", () => _prov.Enrolar(a1, resto));
                     break;
                 case "estado":
                     _tel.Estado();
@@ -306,7 +303,7 @@ namespace TelroRex
 
         /// <summary>Corre una llamada al servidor fuera del bucle; su error se escribe al terminar.</summary>
         static void EnFondo(string que, Func<Task> trabajo) =>
-            Task.Run(trabajo).ContinueWith(t => Console.WriteLine(">>> " + que + ": " + t.Exception!.GetBaseException().Message),
+            trabajo().ContinueWith(t => Console.WriteLine(">>> " + que + ": " + t.Exception!.GetBaseException().Message),
                 TaskContinuationOptions.OnlyOnFaulted);
 
         /// <summary>Llamada al servidor con la cuenta guardada de la línea activa.</summary>
