@@ -60,6 +60,19 @@ public class ProgramaTests
             Espera(">>> alta registrar: no es JSON");
             Assert.Contains("uso: alta otp <socid> [codigo]", salida.ToString());
 
+            programa.Ejecutar("alta verificar +52 55 5000 1000");
+            Espera("\"existe\":true,\"socid\":1001");
+            programa.Ejecutar("alta identidad admin@demo.mx");
+            Espera(">>> alta identidad: Ok=True");
+            programa.Ejecutar("alta otp 1001");
+            Espera("\"enviado\":true");
+            programa.Ejecutar("alta otp 1001 x");
+            Espera(">>> alta otp: Ok=False");
+            Assert.Equal("", prov.Store.LeerCliente().email);
+            programa.Ejecutar("alta otp 1001 " + Servidor.Codigo("+52 55 5000 1000"));
+            Espera(">>> cliente guardado");
+            Assert.Equal(("admin@demo.mx", 1001, "Comercial Demo"), prov.Store.LeerCliente());
+
             programa.Ejecutar("marcar 525550001000");
             Entorno.Iterar(tel);
             Espera("525550001000: Demo VALRELIO · logo https://valrelio.mx/l/claro.png");

@@ -43,6 +43,8 @@ namespace TelroRex
         readonly LinphoneManagerPort _tel;
         readonly ProvisionManager _prov;
         readonly MensajesStore _mensajes = new MensajesStore();
+        // Cliente que dio el último paso "identidad" correcto; su OTP validado lo guarda.
+        (string email, int socid, string nombre) _identificado;
 
         /// <summary>Une los avisos del teléfono, del push y del actualizador con la consola.</summary>
         public Program(LinphoneManagerPort tel, ProvisionManager prov)
@@ -244,7 +246,7 @@ namespace TelroRex
                     {
                         ApiResult r = await (a1 switch
                         {
-                            "verificar" => ClientesApiClient.Verificar(q1),
+                            "verificar" => ClientesApiClient.Verificar(resto),
                             "identidad" => ClientesApiClient.Identidad(q1),
                             "otp" => q2.Length == 0 ? ClientesApiClient.OtpEnviar(int.Parse(q1)) : ClientesApiClient.OtpValidar(int.Parse(q1), q2),
                             "otp-email" => ClientesApiClient.OtpEmailSolicitar(q1, q2),
@@ -262,6 +264,13 @@ namespace TelroRex
                         });
                         Console.WriteLine(">>> alta " + a1 + ": Ok=" + r.Ok + " Code=" + r.Code + " Error=" + r.Error +
                             " Motivo=" + r.Motivo + " Data=" + r.Data.ToJsonString());
+                        if (r.Ok && a1 == "identidad" && int.TryParse(r.Data["socid"]?.ToString(), out int socid))
+                            _identificado = (q1, socid, r.Data["identificacion"]?["name"]?.ToString() ?? "");
+                        else if (r.Ok && a1 == "otp" && q2.Length > 0 && int.Parse(q1) == _identificado.socid)
+                        {
+                            _prov.Store.GuardarCliente(_identificado.email, _identificado.socid, _identificado.nombre);
+                            Console.WriteLine(">>> cliente guardado: " + _identificado.email + " " + _identificado.socid + " " + _identificado.nombre);
+                        }
                     });
                     break;
                 case "ajustes":
