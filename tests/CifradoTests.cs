@@ -17,7 +17,7 @@ public class CifradoTests
     }
 
     [Fact]
-    public void OtraClaveOArchivoCorruptoNoDescifranYElAlmacenEmpiezaVacio()
+    public void OtraClaveOArchivoCorruptoNoDescifranYElAlmacenEmpiezaVacioSinPisarLoGuardado()
     {
         string dir = Entorno.NuevoAlmacen();
         new AccountStore().AgregarCuenta(Entorno.Cuenta("100"));
@@ -31,5 +31,16 @@ public class CifradoTests
 
         File.WriteAllBytes(Path.Combine(dir, "cuentas.dat"), cifrado);
         Assert.Empty(new AccountStore().LeerCuentas());
+
+        // Lo que no se pudo leer no se pisa al guardar: queda aparte, tal cual.
+        new AccountStore().AgregarCuenta(Entorno.Cuenta("101"));
+        Assert.Equal(cifrado, File.ReadAllBytes(Assert.Single(Directory.GetFiles(dir, "cuentas.dat.ilegible.*"))));
+        var mensajes = new MensajesStore();
+        mensajes.Agregar("100", "101", "hola", true);
+        var real = AlmacenSeguro.Actual;
+        AlmacenSeguro.Configurar(otra);
+        mensajes.Agregar("100", "101", "otro", true);
+        string aparte = Assert.Single(Directory.GetFiles(dir, "mensajes.dat.ilegible.*"));
+        Assert.Contains("hola", System.Text.Encoding.UTF8.GetString(real.Desproteger(File.ReadAllBytes(aparte))));
     }
 }

@@ -33,8 +33,13 @@ public class TelefonoTests
         tel.Colgar();
         Assert.Equal(0, tel.NumeroLlamadas());
 
+        // quitar una línea y agregar otra antes del borrado diferido no deja las credenciales de la quitada
         tel.QuitarCuentaDelCore("101", "demo");
-        Assert.Equal(new[] { "100" }, tel.Extensiones());
+        tel.AgregarCuentaAlCore(Entorno.Cuenta("102"));
+        Thread.Sleep(4100);
+        tel.AtenderPendientes();
+        Assert.Equal(new[] { "100", "102" }, tel.Core.AuthInfoList.Select(a => a.Username));
+        Assert.Equal(new[] { "100", "102" }, tel.Extensiones());
         tel.QuitarTodasDelCore();
         Assert.Empty(tel.Extensiones());
     }
@@ -130,10 +135,15 @@ public class TelefonoTests
         Entorno.Iterar(tel);
         tel.AtenderPendientes();
         Assert.Equal(1, tel.NumeroLlamadas());
+        // una entrante (de la 101) mientras dura la invisible se avisa y no se cuelga con ella
+        var desde101 = new CallParams { Account = tel.Core.AccountList.Last() };
+        tel.Core.InviteAddressWithParams(Factory.Instance.CreateAddress("sip:100@demo.valrelio.net"), desde101);
+        Entorno.Iterar(tel);
         Thread.Sleep(3100);
         tel.AtenderPendientes();
-        Assert.Equal(0, tel.NumeroLlamadas());
-        Assert.Empty(avisos);
+        Assert.Equal(new[] { (CallState.IncomingReceived, "101") }, avisos);
+        Assert.Equal(2, tel.NumeroLlamadas());
+        tel.Colgar();
 
         tel.ActivarLinea("101", false);
         Entorno.Iterar(tel);

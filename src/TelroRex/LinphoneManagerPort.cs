@@ -10,7 +10,8 @@ namespace TelroRex
         Factory _factory;
         ReconexionRed _red;
         DateTime? _borrarAuthEn;
-        AuthInfo _authPorBorrar;
+        // credenciales por retirar; null = todas
+        readonly List<AuthInfo> _authPorBorrar = new List<AuthInfo>();
         string _authEtiqueta = "";
 
         // Mensajes de voz. En Linphone el MWI se reporta por cuenta, así que
@@ -126,6 +127,7 @@ namespace TelroRex
         public Action<string, int, bool> OnMwiCambio;
 
         bool _llamadaInvisible;
+        Call _callInvisible;
         DateTime? _colgarInvisibleEn;
 
         // Hay builds del SDK de Linphone que no exponen MwiServerAddress: se
@@ -250,9 +252,9 @@ namespace TelroRex
                 try { srtp = call?.CurrentParams?.MediaEncryption == MediaEncryption.SRTP; }
                 catch { }
 
-                // Llamada invisible: no se avisa a la UI; al terminar se
-                // desarma el colgado automático.
-                if (_llamadaInvisible)
+                // Llamada invisible (la única saliente mientras dura): no se avisa
+                // a la UI; al terminar se desarma el colgado automático.
+                if (_llamadaInvisible && call?.Dir == CallDir.Outgoing)
                 {
                     if (state == CallState.Released)
                     {
@@ -487,9 +489,9 @@ namespace TelroRex
             try
             {
                 QuitarCuentaDelCore(c.Extension, c.Tenant);
-                // voy a volver a crear esa identidad: cancelo el borrado diferido
-                _borrarAuthEn = null;
-                _authPorBorrar = null;
+                // voy a volver a crear esa identidad: cancelo su borrado diferido
+                _authPorBorrar.RemoveAll(a => a == null || (a.Username == c.Extension && a.Domain == c.Tenant));
+                if (_authPorBorrar.Count == 0) _borrarAuthEn = null;
 
                 string realm = string.IsNullOrEmpty(c.Realm) ? c.Tenant : c.Realm;
                 // userid = extensión (NO la cuenta técnica)
@@ -595,8 +597,8 @@ namespace TelroRex
         void ProgramarBorradoAuth(AuthInfo info, string etiqueta)
         {
             _borrarAuthEn = DateTime.UtcNow.AddSeconds(4);
-            _authPorBorrar = info;
-            _authEtiqueta = etiqueta;
+            _authEtiqueta = _authPorBorrar.Count == 0 ? etiqueta : _authEtiqueta + ", " + etiqueta;
+            _authPorBorrar.Add(info);
         }
 
         // llamar desde el tick de la UI
@@ -606,7 +608,7 @@ namespace TelroRex
             if (_colgarInvisibleEn.HasValue && DateTime.UtcNow >= _colgarInvisibleEn.Value)
             {
                 _colgarInvisibleEn = null;
-                try { if (NumeroLlamadas() > 0) _core.TerminateAllCalls(); } catch { }
+                try { _callInvisible?.Terminate(); } catch { }
             }
 
             if (!_borrarAuthEn.HasValue || DateTime.UtcNow < _borrarAuthEn.Value)
@@ -614,15 +616,16 @@ namespace TelroRex
             _borrarAuthEn = null;
             try
             {
-                if (_authPorBorrar != null) _core.RemoveAuthInfo(_authPorBorrar);
-                else _core.ClearAllAuthInfo();
+                foreach (AuthInfo a in _authPorBorrar)
+                    if (a != null) _core.RemoveAuthInfo(a);
+                    else _core.ClearAllAuthInfo();
                 Console.WriteLine(">>> Credenciales retiradas (" + _authEtiqueta + "). Baja completa.");
             }
             catch (Exception ex)
             {
                 Console.WriteLine(">>> Error retirando credenciales: " + ex.Message);
             }
-            _authPorBorrar = null;
+            _authPorBorrar.Clear();
         }
 
         // La llamada que atiende la UI: la actual del Core; si no hay, la primera
@@ -766,10 +769,10 @@ namespace TelroRex
             catch (Exception ex) { Console.WriteLine(">>> rechazar: " + ex.Message); }
         }
 
-        // Desvía la llamada actual a otro destino (302 Moved Temporarily).
+        // Desvía la llamada entrante (o la actual) a otro destino (302 Moved Temporarily).
         public bool DesviarEntrante(string destino)
         {
-            Call llamada = _core.CurrentCall;
+            Call llamada = LlamadaEntrante() ?? _core.CurrentCall;
             if (llamada == null) { Console.WriteLine(">>> desviar: no hay llamada."); return false; }
             if (string.IsNullOrWhiteSpace(destino)) return false;
             Account cuentaUsar = CuentaActiva();
@@ -820,7 +823,8 @@ namespace TelroRex
             _llamadaInvisible = true;
             _colgarInvisibleEn = DateTime.UtcNow.AddSeconds(3);
             Console.WriteLine(">>> DND: marcando " + codigo + " (invisible)");
-            _core.InviteAddress(destino);
+            _callInvisible = _core.InviteAddress(destino);
+            if (_callInvisible == null) { _llamadaInvisible = false; _colgarInvisibleEn = null; }
         }
 
         public void EnviarDtmf(char tecla)

@@ -8,6 +8,8 @@ public enum CallState
     Connected, StreamsRunning, Pausing, Paused, Resuming, PausedByRemote, Error, End, Released,
 }
 
+public enum CallDir { Outgoing, Incoming }
+
 public sealed class CallParams
 {
     public Account? Account { get; set; }
@@ -30,6 +32,7 @@ public sealed class Call
     /// <summary>La otra pata cuando las dos llamadas son de cuentas de este core.</summary>
     internal Call? Par { get; set; }
 
+    public CallDir Dir { get; internal init; }
     public CallState State { get; internal set; } = CallState.Idle;
     public Address RemoteAddress { get; internal set; }
     public CallParams CurrentParams => new()

@@ -78,7 +78,7 @@ public sealed class Core
 
     public IEnumerable<Account> AccountList => _cuentas.ToArray();
     public Account? DefaultAccount { get; set; }
-    internal IEnumerable<AuthInfo> AuthInfos => _auth;
+    public IEnumerable<AuthInfo> AuthInfoList => _auth.ToArray();
 
     public IEnumerable<Call> Calls => _llamadas.ToArray();
     public int CallsNb => _llamadas.Count;
@@ -182,7 +182,7 @@ public sealed class Core
         var cuenta = CuentaDe(saliente.RemoteAddress.Username, saliente.Cuenta);
         if (cuenta == null) { Luego(() => Conectar(saliente)); return; }
         var origen = saliente.Cuenta?.Params.IdentityAddress ?? new Address { Username = "anonymous", Domain = "anonymous.invalid" };
-        var entrante = new Call(this, cuenta, origen) { Par = saliente };
+        var entrante = new Call(this, cuenta, origen) { Par = saliente, Dir = CallDir.Incoming };
         saliente.Par = entrante;
         _llamadas.Add(entrante);
         Cambiar(entrante, CallState.IncomingReceived, "Incoming call");

@@ -80,7 +80,7 @@ public sealed class Account
     public RegistrationState State { get; internal set; }
 
     /// <summary>Las credenciales del core para la identidad de la cuenta.</summary>
-    public AuthInfo? FindAuthInfo() => _core.AuthInfos.FirstOrDefault(a =>
+    public AuthInfo? FindAuthInfo() => _core.AuthInfoList.FirstOrDefault(a =>
         a.Username == Params.IdentityAddress?.Username && a.Domain == Params.IdentityAddress?.Domain);
 }
 

@@ -8,6 +8,7 @@ public sealed class AccountStore
 {
     private readonly string _dir;
     private readonly string _archivo;
+    private bool _ilegible;   // la última lectura falló con el archivo presente
     /// <summary>Directorio base del almacén. Por defecto el del usuario (AppData\VALRELIO\Phone).</summary>
     public static string DirectorioBase { get; set; }
 
@@ -22,6 +23,9 @@ public sealed class AccountStore
 
     private void Guardar(JsonObject raiz)
     {
+        // el archivo que no se pudo leer no se pisa: queda aparte
+        if (_ilegible && File.Exists(_archivo)) File.Move(_archivo, _archivo + ".ilegible." + DateTime.UtcNow.Ticks);
+        _ilegible = false;
         byte[] datos = System.Text.Encoding.UTF8.GetBytes(raiz.ToJsonString());
         byte[] cifrado = AlmacenSeguro.Actual.Proteger(datos);
         File.WriteAllBytes(_archivo, cifrado);
@@ -29,6 +33,7 @@ public sealed class AccountStore
 
     private JsonObject Leer()
     {
+        _ilegible = false;
         try
         {
             if (File.Exists(_archivo))
@@ -42,6 +47,7 @@ public sealed class AccountStore
         catch (Exception e)
         {
             Console.WriteLine(">>> AccountStore: no se pudo leer (" + e.Message + "); se reinicia el almacen.");
+            _ilegible = true;
         }
         return NuevaRaiz();
     }

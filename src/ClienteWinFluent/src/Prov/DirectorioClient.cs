@@ -75,7 +75,8 @@ namespace TelroRex.Prov
                 string cuerpo;
                 using (var resp = await _http.SendAsync(req).ConfigureAwait(false))
                 {
-                    if (!resp.IsSuccessStatusCode) return Guardar(clave, null);
+                    // 404 = el dueño no lo identificó (se cachea); otro error no
+                    if (!resp.IsSuccessStatusCode) return resp.StatusCode == System.Net.HttpStatusCode.NotFound ? Guardar(clave, null) : null;
                     cuerpo = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
                 if (string.IsNullOrWhiteSpace(cuerpo)) return Guardar(clave, null);

@@ -32,6 +32,7 @@ public sealed class Mensaje
 public sealed class MensajesStore
 {
     private readonly string _archivo;
+    private bool _ilegible;   // la última lectura falló con el archivo presente
 
     public MensajesStore()
     {
@@ -51,6 +52,7 @@ public sealed class MensajesStore
     // ---------------------------------------------------------------
     private JsonObject Leer()
     {
+        _ilegible = false;
         try
         {
             if (!File.Exists(_archivo)) return Nueva();
@@ -65,6 +67,7 @@ public sealed class MensajesStore
         catch (Exception ex)
         {
             Console.WriteLine($">>> mensajes: no se pudo leer ({ex.Message})");
+            _ilegible = true;
         }
         return Nueva();
     }
@@ -73,6 +76,9 @@ public sealed class MensajesStore
     {
         try
         {
+            // el histórico que no se pudo leer no se pisa: queda aparte
+            if (_ilegible && File.Exists(_archivo)) File.Move(_archivo, _archivo + ".ilegible." + DateTime.UtcNow.Ticks);
+            _ilegible = false;
             var crudo = Encoding.UTF8.GetBytes(raiz.ToJsonString());
             File.WriteAllBytes(_archivo, AlmacenSeguro.Actual.Proteger(crudo));
         }
