@@ -489,7 +489,7 @@ namespace TelroRex
             try
             {
                 QuitarCuentaDelCore(c.Extension, c.Tenant);
-                // voy a volver a crear esa identidad: cancelo su borrado diferido
+                // voy a volver a crear esa identidad: cancelo su borrado diferido (y el de todas, que se la llevaría)
                 _authPorBorrar.RemoveAll(a => a == null || (a.Username == c.Extension && a.Domain == c.Tenant));
                 if (_authPorBorrar.Count == 0) _borrarAuthEn = null;
 
