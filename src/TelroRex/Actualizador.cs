@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Velopack;
 using Velopack.Locators;
 using Velopack.Sources;
-using OsPlatform = System.OperatingSystem;
 
 namespace TelroRex;
 
@@ -25,7 +24,7 @@ public static class Actualizador
     /// <summary>
     /// Feed según SO: cada plataforma hace su propia revisión.
     /// </summary>
-    private static string FEED => Environment.GetEnvironmentVariable("VALRELIO_UPDATES_URL") is { } feed ? feed : OsPlatform.IsWindows()
+    private static string FEED => Environment.GetEnvironmentVariable("VALRELIO_UPDATES_URL") is { } feed ? feed : OperatingSystem.IsWindows()
         ? "https://telefonia.example/updates/win/"
         : "https://telefonia.example/updates/linux/";
 

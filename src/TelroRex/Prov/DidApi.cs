@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace TelroRex.Prov
 {
     // =========================================================================
-    //  §6 Numeros DID (/did)
+    //  Numeros DID (/did)
     // -------------------------------------------------------------------------
     //  Consulta de estados, ciudades y numeros disponibles, y compra de un
     //  numero. Autenticacion Basic con la extension y el secreto de la cuenta.
@@ -74,7 +74,7 @@ namespace TelroRex.Prov
         {
             var res = new List<EstadoDid>();
             var tenant = c.TenantCorto();
-            var n = await Pedir(c, "/did/estados/" + Uri.EscapeDataString(tenant) + "?pais=MX");
+            var n = await Pedir(c, "/did/estados/" + Uri.EscapeDataString(tenant) + "?pais=" + PAIS);
             var lista = Lista(n);
             if (lista == null) return res;
             foreach (var it in lista)

@@ -66,8 +66,7 @@ public sealed class ProvisionManager
         _store.AgregarCuenta(cuenta);
 
         // Encolada al hilo del core.
-        CuentaSip cap = cuenta;
-        _pendientes.Enqueue(() => _core.AgregarCuentaAlCore(cap));
+        _pendientes.Enqueue(() => _core.AgregarCuentaAlCore(cuenta));
         Console.WriteLine($">>> ENROL OK: ext={cuenta.Extension} nombre={cuenta.Nombre} dominio={cuenta.Tenant}");
         await ProvisionClient.RegistrarDispositivo(
             cuenta.TenantCorto(), cuenta.Extension, DeviceId()).ConfigureAwait(false);
@@ -108,8 +107,7 @@ public sealed class ProvisionManager
                 Console.WriteLine(">>> autoLogin: sin config nueva para " + c.Extension + "; uso la guardada.");
                 aAgregar = c;
             }
-            CuentaSip cap = aAgregar;
-            _pendientes.Enqueue(() => _core.AgregarCuentaAlCore(cap));
+            _pendientes.Enqueue(() => _core.AgregarCuentaAlCore(aAgregar));
             await ProvisionClient.RegistrarDispositivo(
                 aAgregar.TenantCorto(), aAgregar.Extension, DeviceId()).ConfigureAwait(false);
         }
@@ -151,8 +149,7 @@ public sealed class ProvisionManager
                 if (extensions != null && extensions.Contains(c.Extension) &&
                     (tlocal.Length == 0 || c.TenantCorto() == tlocal))
                 {
-                    CuentaSip cap = c;
-                    _pendientes.Enqueue(() => _core.QuitarCuentaDelCore(cap.Extension, cap.Tenant));
+                    _pendientes.Enqueue(() => _core.QuitarCuentaDelCore(c.Extension, c.Tenant));
                     _store.BorrarCuenta(c.Tenant, c.Extension);
                     dados.Add(c.Extension);
                 }
