@@ -13,7 +13,7 @@ public static class EnlaceMarcado
     /// <summary>Esquemas de enlace de marcado soportados.</summary>
     public static readonly string[] Esquemas = { "tel", "sip", "sips", "callto" };
 
-    /// <summary>Eje elegido para el marcado del enlace. El host compone con este criterio.</summary>
+    /// <summary>El número del enlace se marca de inmediato, sin pedir confirmación.</summary>
     public static bool MarcarDirecto => true;
 
     /// <summary>Primer argumento de línea de comando con pinta de enlace de marcado.</summary>

@@ -43,9 +43,9 @@ namespace TelroRex
             }
         }
 
-        public System.Collections.Generic.List<string> Extensiones()
+        public List<string> Extensiones()
         {
-            var lista = new System.Collections.Generic.List<string>();
+            var lista = new List<string>();
             try
             {
                 foreach (Account c in _core.AccountList)
@@ -197,9 +197,9 @@ namespace TelroRex
             _core.Transports = transports;
 
             // Solo quedan habilitados Opus, G722 y G729.
-            var priorizar = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "opus", "g722", "g729" };
+            var habilitar = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "opus", "g722", "g729" };
             foreach (PayloadType pt in _core.AudioPayloadTypes)
-                pt.Enable(priorizar.Contains(pt.MimeType));
+                pt.Enable(habilitar.Contains(pt.MimeType));
 
             _core.VideoCaptureEnabled = false;
             _core.VideoDisplayEnabled = false;
@@ -414,7 +414,7 @@ namespace TelroRex
                     if (!_mwiDiagnosticado)
                     {
                         _mwiDiagnosticado = true;
-                        var cand = new System.Collections.Generic.List<string>();
+                        var cand = new List<string>();
                         foreach (var p in typeof(AccountParams).GetProperties())
                         {
                             if (p.Name.IndexOf("mwi", StringComparison.OrdinalIgnoreCase) >= 0 ||

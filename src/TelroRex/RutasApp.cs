@@ -67,8 +67,8 @@ namespace TelroRex
             {
                 if (_listo) return;
 
-                string local = Carpeta1(Environment.SpecialFolder.LocalApplicationData);
-                string roaming = Carpeta1(Environment.SpecialFolder.ApplicationData);
+                string local = CarpetaSistema(Environment.SpecialFolder.LocalApplicationData);
+                string roaming = CarpetaSistema(Environment.SpecialFolder.ApplicationData);
 
                 if (EsLinux)
                 {
@@ -96,7 +96,7 @@ namespace TelroRex
             }
         }
 
-        private static string Carpeta1(Environment.SpecialFolder cual)
+        private static string CarpetaSistema(Environment.SpecialFolder cual)
         {
             // En Linux GetFolderPath puede devolver vacía la carpeta pedida.
             string ruta = Environment.GetFolderPath(cual, Environment.SpecialFolderOption.DoNotVerify);

@@ -130,17 +130,17 @@ public static class ClienteApi
             if (raiz == null) return null;
 
             // Si hay objeto data, se lee de él; si no, de la raíz.
-            JsonObject scon = (raiz["data"] as JsonObject) ?? raiz;
+            JsonObject datos = (raiz["data"] as JsonObject) ?? raiz;
             var sc = new SaldoCliente();
-            JsonObject fs = scon["saldo_consumo"] as JsonObject;
-            if (fs != null)
+            JsonObject consumo = datos["saldo_consumo"] as JsonObject;
+            if (consumo != null)
             {
-                sc.TieneCuenta = Bol(fs, "tiene_cuenta", true);
-                sc.Disponible = Num(fs, "disponible");
-                string mon = Txt(fs, "moneda");
+                sc.TieneCuenta = Bol(consumo, "tiene_cuenta", true);
+                sc.Disponible = Num(consumo, "disponible");
+                string mon = Txt(consumo, "moneda");
                 if (!string.IsNullOrEmpty(mon)) sc.Moneda = mon;
             }
-            JsonObject ad = scon["adeudos"] as JsonObject;
+            JsonObject ad = datos["adeudos"] as JsonObject;
             if (ad != null)
             {
                 sc.NumFacturas = (int)Num(ad, "num_facturas");

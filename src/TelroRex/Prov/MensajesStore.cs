@@ -172,10 +172,10 @@ public sealed class MensajesStore
             if (kv.Value is not JsonArray hist || hist.Count == 0) continue;
             if (apagadas.Contains(kv.Key) != archivadas) continue;
             var ultimo = hist[hist.Count - 1];
-            var (proyecto, interlocutor) = Partes(kv.Key);
+            var (linea, interlocutor) = Partes(kv.Key);
             res.Add(new Mensaje
             {
-                Linea = proyecto,
+                Linea = linea,
                 Par = interlocutor,
                 Texto = Txt(ultimo, "t"),
                 Propio = Bol(ultimo, "p"),
