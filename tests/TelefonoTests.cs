@@ -40,6 +40,21 @@ public class TelefonoTests
         tel.AtenderPendientes();
         Assert.Equal(new[] { "100", "102" }, tel.Core.AuthInfoList.Select(a => a.Username));
         Assert.Equal(new[] { "100", "102" }, tel.Extensiones());
+
+        // la baja cancelada al volver a agregar la línea no se nombra al retirar las demás
+        var salida = new StringWriter();
+        var consola = Console.Out;
+        Console.SetOut(salida);
+        try
+        {
+            tel.QuitarCuentaDelCore("100", "demo");
+            tel.QuitarCuentaDelCore("102", "demo");
+            tel.AgregarCuentaAlCore(Entorno.Cuenta("102"));
+            Thread.Sleep(4100);
+            tel.AtenderPendientes();
+            Assert.Contains("Credenciales retiradas (100).", salida.ToString());
+        }
+        finally { Console.SetOut(consola); }
         tel.QuitarTodasDelCore();
         Assert.Empty(tel.Extensiones());
     }

@@ -10,9 +10,8 @@ namespace TelroRex
         Factory _factory;
         ReconexionRed _red;
         DateTime? _borrarAuthEn;
-        // credenciales por retirar; null = todas
-        readonly List<AuthInfo> _authPorBorrar = new List<AuthInfo>();
-        string _authEtiqueta = "";
+        // credenciales por retirar, con la línea que nombran; null = todas
+        readonly List<(AuthInfo info, string etiqueta)> _authPorBorrar = new List<(AuthInfo, string)>();
 
         // Mensajes de voz. En Linphone el MWI se reporta por cuenta, así que
         // guardo un contador por extensión.
@@ -490,7 +489,7 @@ namespace TelroRex
             {
                 QuitarCuentaDelCore(c.Extension, c.Tenant);
                 // voy a volver a crear esa identidad: cancelo su borrado diferido (y el de todas, que se la llevaría)
-                _authPorBorrar.RemoveAll(a => a == null || (a.Username == c.Extension && a.Domain == c.Tenant));
+                _authPorBorrar.RemoveAll(p => p.info == null || (p.info.Username == c.Extension && p.info.Domain == c.Tenant));
                 if (_authPorBorrar.Count == 0) _borrarAuthEn = null;
 
                 string realm = string.IsNullOrEmpty(c.Realm) ? c.Tenant : c.Realm;
@@ -597,8 +596,7 @@ namespace TelroRex
         void ProgramarBorradoAuth(AuthInfo info, string etiqueta)
         {
             _borrarAuthEn = DateTime.UtcNow.AddSeconds(4);
-            _authEtiqueta = _authPorBorrar.Count == 0 ? etiqueta : _authEtiqueta + ", " + etiqueta;
-            _authPorBorrar.Add(info);
+            _authPorBorrar.Add((info, etiqueta));
         }
 
         // llamar desde el tick de la UI
@@ -616,10 +614,10 @@ namespace TelroRex
             _borrarAuthEn = null;
             try
             {
-                foreach (AuthInfo a in _authPorBorrar)
+                foreach (var (a, _) in _authPorBorrar)
                     if (a != null) _core.RemoveAuthInfo(a);
                     else _core.ClearAllAuthInfo();
-                Console.WriteLine(">>> Credenciales retiradas (" + _authEtiqueta + "). Baja completa.");
+                Console.WriteLine(">>> Credenciales retiradas (" + string.Join(", ", _authPorBorrar.Select(p => p.etiqueta)) + "). Baja completa.");
             }
             catch (Exception ex)
             {
